@@ -20,4 +20,5 @@ sealed class Preferences {
 }
 [JsonSourceGenerationOptions(JsonSerializerDefaults.Web, WriteIndented = true, UseStringEnumConverter = true, DefaultIgnoreCondition = JsonIgnoreCondition.Never)]
 [JsonSerializable(typeof(Preferences))]
+[JsonSerializable(typeof(Options), TypeInfoPropertyName = "ProfileOptions")]
 partial class PreferencesJsonContext : JsonSerializerContext;

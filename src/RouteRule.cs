@@ -20,7 +20,7 @@ sealed record RouteRule(string Destination, NetPrefix? Prefix, string? Gateway) 
     /// </summary>
     public static RouteRule[] ParseList(string input, bool allowGateways) {
         var values = new List<RouteRule>();
-        var parts = input.Split(['\r', '\n', ',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = input.Split(['\r', '\n', ',', ';'], StringSplitOptions.RemoveEmptyEntries);
         foreach (var part in parts) {
             var viaParts = part.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries);
             if (viaParts.Length == 3 && viaParts[1].Equals("via", StringComparison.OrdinalIgnoreCase)) {
@@ -60,7 +60,7 @@ sealed record RouteRule(string Destination, NetPrefix? Prefix, string? Gateway) 
         System.Net.IPAddress[] addresses;
         // DNS failure and cancellation both surface as InvalidOperationException, so callers never
         // see OperationCanceledException from here.
-        try { addresses = await System.Net.Dns.GetHostAddressesAsync(Destination, token); }
+        try { addresses = await System.Net.Dns.GetHostAddressesAsync(Destination).WaitAsync(token); }
         catch (Exception ex) when (ex is System.Net.Sockets.SocketException or OperationCanceledException)
         { throw new InvalidOperationException("Не удалось разрешить DNS-имя: " + Destination, ex); }
         // IPv4-mapped IPv6 addresses and scoped IPv6 addresses are dropped. Each remaining address

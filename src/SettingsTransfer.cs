@@ -20,6 +20,9 @@ using L = System.Windows.Forms;
 
 namespace VpnDesk;
 
+/// <summary>Параметры одного профиля в файле переноса.</summary>
+sealed record TransferProfile(string Id, string? Name, Backend Backend, Options Options);
+
 /// <summary>Формат переноса: только настройки, без учётных данных и состояния окна.</summary>
 sealed record SettingsTransfer(
     int Version,

@@ -28,9 +28,9 @@ sealed class SettingsWindow : Form
         StartPosition = FormStartPosition.CenterParent; ClientSize = new(520, 252); FormBorderStyle = FormBorderStyle.FixedDialog;
         MinimizeBox = MaximizeBox = ShowInTaskbar = false;
         reconnect.Checked = current.AutoReconnect; log.Checked = current.LogEnabled; path.Text = current.LogFile;
-        // Blank text means the default path, so the default is shown as a placeholder and is never
+        // Blank text means the default path, so the default is shown as a tooltip and is never
         // stored.
-        path.PlaceholderText = AppSettings.DefaultLogFile;
+        new ToolTip().SetToolTip(path, AppSettings.DefaultLogFile);
         var files = new TableLayoutPanel { ColumnCount = 2, Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = Padding.Empty };
         files.ColumnStyles.Add(new(SizeType.Percent, 100)); files.ColumnStyles.Add(new(SizeType.AutoSize));
         var browse = new Button { Text = "Обзор…", AutoSize = true, Margin = new(6, 0, 0, 0) };

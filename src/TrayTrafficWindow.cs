@@ -35,6 +35,7 @@ sealed class TrayTrafficWindow : L.Form
     /// Holds the number of connection rows that fit, and only Position sets it.
     /// </summary>
     int rows;
+    float dpi = 96;
 
     public TrayTrafficWindow()
     {
@@ -68,8 +69,9 @@ sealed class TrayTrafficWindow : L.Form
         anchor = cursor;
         Location = cursor;
         // Reading Handle creates the window, at the cursor location, before Position scales by
-        // DeviceDpi.
+        // the window's DPI.
         _ = Handle;
+        using (var graphics = CreateGraphics()) dpi = graphics.DpiX;
         Position();
         Show();
     }
@@ -88,16 +90,10 @@ sealed class TrayTrafficWindow : L.Form
         Invalidate();
     }
 
-    protected override void OnDpiChanged(L.DpiChangedEventArgs e)
-    {
-        base.OnDpiChanged(e);
-        Position();
-    }
-
     /// <summary>
     /// Scales 96-DPI design pixels. At 120 DPI, 416 becomes 520.
     /// </summary>
-    int ScalePixels(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
+    int ScalePixels(int value) => (int)Math.Round(value * dpi / 96.0);
 
     void Position()
     {

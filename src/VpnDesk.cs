@@ -114,6 +114,10 @@ readonly record struct NetPrefix(IPAddress Address, int Bits)
 
 readonly record struct ResolvedRoute(NetPrefix Prefix, string? Gateway);
 
+enum Routing { Original, Full, Split, Except }
+
+enum Backend { Windows, WireGuard, OpenVpn }
+
 record Profile(
     string Id,
     string Name,
@@ -228,5 +232,5 @@ record Options(
     /// <summary>
     /// Splits on whitespace, commas and semicolons, dropping empty entries.
     /// </summary>
-    static IEnumerable<string> Tokens(string input) => input.Split(new[] { ' ', '\t', '\r', '\n', ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    static IEnumerable<string> Tokens(string input) => input.Split(new[] { ' ', '\t', '\r', '\n', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
 }

@@ -12,6 +12,8 @@ using Microsoft.Win32;
 
 namespace VpnDesk;
 
+internal enum ConnectionLoss { None, Interrupted, CredentialsRequired }
+
 internal sealed class VpnEngine
 {
     /// <summary>
@@ -196,9 +198,10 @@ internal sealed class VpnEngine
         var native = options with { Mode = options.Mode == Routing.Except ? Routing.Full : options.Mode, Networks = [.. requestedRoutes.Select(rule => rule.Prefix.ToString())] };
         var config = Prepare(p, native);
         var bypass = options.Mode == Routing.Except ? await WindowsVpn.PlanBypass(requestedRoutes) : [];
-        // Native routing is captured only when the mode is not Full. In split mode the current
-        // class-route flag is also stored, so Disconnect can restore it.
-        NativeSnapshot? nativeBefore = p.Native && options.Mode != Routing.Full
+        // Native routing is captured only when the mode is not Original, which leaves the profile
+        // alone. In split mode the current class-route flag is also stored, so Disconnect can
+        // restore it.
+        NativeSnapshot? nativeBefore = p.Native && options.Mode != Routing.Original
             ? await WindowsVpn.ReadRouting(p, options.Mode == Routing.Split ? Ras.ClassRouteDisabled(p) : null)
             : null;
         cancellation.ThrowIfCancellationRequested();
@@ -283,7 +286,7 @@ internal sealed class VpnEngine
             cancellation.ThrowIfCancellationRequested();
             // Runs only after the tunnel is up, because the new interface and its routes must
             // already exist in the live table.
-            if (options.Mode == Routing.Split) await CheckSplitRoutes(connection, [.. connections.Values], tableBefore);
+            if (options.Mode == Routing.Split) await CheckSplitRoutes(connection, [.. connections.Values.Where(other => other != connection)], tableBefore);
             await WindowsVpn.VerifyBypass(bypass);
             await WindowsVpn.AddDns(p, options);
             cancellation.ThrowIfCancellationRequested();
@@ -332,9 +335,9 @@ internal sealed class VpnEngine
             // space, so no other tunnel can share it.
             if (old.InterfaceRoutes.Any(prefix => prefix.Bits <= 1))
                 throw new InvalidOperationException("VPN «" + old.Profile.Name + "» использует маршрут для всего или половины трафика.");
-            // Any overlap between the requested prefixes and the combined sets throws, naming that
-            // connection's profile.
-            CheckRouteConflicts(connection.Routes, interfaceRoutes.Concat(old.Routes).Concat(old.InterfaceRoutes), old.Profile.Name);
+            // Any overlap between this connection's requested and interface prefixes and that
+            // connection's combined sets throws, naming that connection's profile.
+            CheckRouteConflicts(connection.Routes.Concat(interfaceRoutes), old.Routes.Concat(old.InterfaceRoutes), old.Profile.Name);
             var domain = connection.Journal.Options.Domain;
             var oldDomain = old.Journal.Options.Domain;
             // Domains clash when they are equal or one is a subdomain of the other: corp.example
@@ -545,7 +548,7 @@ internal sealed class VpnEngine
         // Otherwise the meter keeps its previous samples.
         var result = await Commands.Run(Commands.WireGuardPath, ["/dumplog", p.TunnelName, "1"]);
         var rate = WireGuardTrafficParser.Parse(result.Output);
-        if (result.Code == 0 && rate is not null) connection.WireGuardTraffic.Add(rate.Value);
+        if (result.Code == 0 && rate is not null) connection.WireGuardTraffic.Observe(rate.Value.Received, rate.Value.Sent);
     }
 
     /// <summary>

@@ -155,7 +155,7 @@ internal static class WindowsVpn
     /// The script throws when Routes is absent, so a failed read never turns into an empty route
     /// list. ClassRouteDisabled is not read from Windows; it is copied from the argument.
     /// </summary>
-    public static async Task<NativeSnapshot> ReadRouting(Profile p, bool? classRouteDisabled) =>
+    public static async Task<NativeSnapshot> ReadRouting(Profile p, bool? classRouteDisabled = null) =>
         (LocalFiles.Deserialize<NativeSnapshot>(await Commands.PowerShell(
             "$vpn=Get-VpnConnection" + Args(p) + """
             ; if (!$vpn.PSObject.Properties['Routes']) { throw 'Windows did not return the profile routes.' }
