@@ -37,7 +37,7 @@ sealed class MainWindow : Form
     public MainWindow()
     {
         Text = "VPN Desk"; Font = new("Segoe UI", 10); ClientSize = new(900, 520); Icon = SystemIcons.Application;
-        list.Columns.Add("Профиль", 280); list.Columns.Add("Тип", 120); list.Columns.Add("Состояние", 200);
+        list.Columns.Add("Профиль", 190); list.Columns.Add("Тип", 110); list.Columns.Add("Состояние", 170);
         mode.Items.AddRange(ModeLabels);
         var editor = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new(8) };
         void Row(string label, Control control)
