@@ -32,7 +32,7 @@ sealed class MainWindow : Form
     Profile[] discovered = [];
     RasConnection[] native = [];
     TrayTrafficWindow? panel;
-    bool polling, exiting;
+    bool polling, exiting, rebuilding;
 
     public MainWindow()
     {
@@ -72,7 +72,7 @@ sealed class MainWindow : Form
         layout.Controls.Add(buttons, 0, 1); layout.SetColumnSpan(buttons, 2);
         layout.Controls.Add(status, 0, 2); layout.SetColumnSpan(status, 2);
         Controls.Add(layout);
-        list.SelectedIndexChanged += (_, _) => ShowOptions();
+        list.SelectedIndexChanged += (_, _) => { if (!rebuilding) ShowOptions(); };
         save.Click += (_, _) => SaveOptions();
         tray.Icon = Icon;
         tray.ContextMenuStrip = new ContextMenuStrip();
@@ -114,14 +114,24 @@ sealed class MainWindow : Form
 
     string State(Profile p) => engine.Status(p) ?? (connecting.Contains(p.Id) ? "Подключение" : IsUp(p) ? "Подключён вне VPN Desk" : "Отключён");
 
+    /// <summary>
+    /// The rows are rebuilt only when the profiles change, so a poll never resets the editor.
+    /// </summary>
     void RefreshList()
     {
-        var selected = Selected?.Id;
-        list.BeginUpdate();
-        list.Items.Clear();
-        foreach (var p in All)
-            list.Items.Add(new ListViewItem([p.Name, p.Native ? "Windows " + p.Protocol : p.Backend.ToString(), State(p)]) { Tag = p, Selected = p.Id == selected });
-        list.EndUpdate();
+        var profiles = All;
+        if (list.Items.Count != profiles.Length || profiles.Where((p, index) => list.Items[index].Tag != p).Any())
+        {
+            var selected = Selected?.Id;
+            rebuilding = true;
+            list.BeginUpdate();
+            list.Items.Clear();
+            foreach (var p in profiles)
+                list.Items.Add(new ListViewItem([p.Name, p.Native ? "Windows " + p.Protocol : p.Backend.ToString(), ""]) { Tag = p, Selected = p.Id == selected });
+            list.EndUpdate();
+            rebuilding = false;
+        }
+        foreach (ListViewItem item in list.Items) item.SubItems[2].Text = State((Profile)item.Tag);
     }
 
     void ShowOptions()
