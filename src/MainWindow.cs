@@ -53,12 +53,11 @@ sealed class MainWindow : Form
         var save = new Button { Text = "Сохранить маршрутизацию", AutoSize = true };
         editor.Controls.Add(save);
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
-        Button Add(string text, Action click)
+        void Add(string text, Action click)
         {
             var button = new Button { Text = text, AutoSize = true };
             button.Click += (_, _) => click();
             buttons.Controls.Add(button);
-            return button;
         }
         Add("Подключить", () => { if (Selected is { } p) _ = ConnectProfile(p); });
         Add("Отключить", () => { if (Selected is { } p) _ = DisconnectProfile(p); });
@@ -110,7 +109,7 @@ sealed class MainWindow : Form
         RefreshList();
     }
 
-    bool IsUp(Profile p) => p.Native && native.Any(c => c.AllUsers == p.AllUsers && c.Name.Equals(p.Name, StringComparison.OrdinalIgnoreCase));
+    bool IsUp(Profile p) => p.Native && native.Any(c => c.Dials(p));
 
     string State(Profile p) => engine.Status(p) ?? (connecting.Contains(p.Id) ? "Подключение" : IsUp(p) ? "Подключён вне VPN Desk" : "Отключён");
 

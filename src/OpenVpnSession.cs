@@ -43,7 +43,7 @@ internal sealed class OpenVpnSession
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         // Relative paths inside the profile (keys, certificates) stay relative to its own folder.
         Process = Process.Start(new ProcessStartInfo(Commands.OpenVpnPath,
-            $"--config \"{path}\" --management 127.0.0.1 {port} --management-client --management-query-passwords --management-hold --service {StopEventName} 0")
+            $"--config {Commands.Quote(path)} --management 127.0.0.1 {port} --management-client --management-query-passwords --management-hold --service {StopEventName} 0")
         {
             UseShellExecute = false,
             CreateNoWindow = true,

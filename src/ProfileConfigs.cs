@@ -30,12 +30,13 @@ internal static class ProfileConfigs
     /// </summary>
     public static string OpenVpn(string source, Options options)
     {
-        var text = File.ReadAllText(source).TrimEnd() + Environment.NewLine;
+        var text = File.ReadAllText(source);
+        var ended = text.TrimEnd() + Environment.NewLine;
         return options.Mode switch
         {
-            Routing.Full => text + "redirect-gateway def1" + Environment.NewLine,
-            Routing.Split => text + string.Join(Environment.NewLine, ["route-nopull", .. options.Routes.Select(route => NetPrefix.Parse(route).OpenVpnRoute)]) + Environment.NewLine,
-            _ => File.ReadAllText(source)
+            Routing.Full => ended + "redirect-gateway def1" + Environment.NewLine,
+            Routing.Split => ended + string.Join(Environment.NewLine, ["route-nopull", .. options.Routes.Select(route => NetPrefix.Parse(route).OpenVpnRoute)]) + Environment.NewLine,
+            _ => text
         };
     }
 

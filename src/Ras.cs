@@ -10,7 +10,11 @@ using System.Text.RegularExpressions;
 namespace VpnDesk;
 
 /// <summary>One connected RAS entry: the name and scope it was dialled from and its handle.</summary>
-internal readonly record struct RasConnection(string Name, bool AllUsers, nint Handle);
+internal readonly record struct RasConnection(string Name, bool AllUsers, nint Handle)
+{
+    /// <summary>Entry names ignore case, as in Windows; the scope must match.</summary>
+    public bool Dials(Profile p) => AllUsers == p.AllUsers && Name.Equals(p.Name, StringComparison.OrdinalIgnoreCase);
+}
 
 internal static class Ras
 {
@@ -124,7 +128,7 @@ internal static class Ras
     }
 
     static RasConnection? Find(Profile p) =>
-        Connected().Where(c => c.AllUsers == p.AllUsers && c.Name.Equals(p.Name, StringComparison.OrdinalIgnoreCase)).Cast<RasConnection?>().FirstOrDefault();
+        Connected().Where(c => c.Dials(p)).Cast<RasConnection?>().FirstOrDefault();
 
     public static RasConnection[] Connected()
     {
