@@ -196,11 +196,10 @@ sealed class MainWindow : Form
         RefreshList();
     }
 
-    async Task DisconnectAll()
+    /// <summary>In VpnEngine.DisconnectAll's order, each profile as by «Отключить», with its log line.</summary>
+    internal async Task DisconnectAll()
     {
-        try { await engine.DisconnectAll(); }
-        catch (Exception error) { Warn(error.Message); }
-        RefreshList();
+        foreach (var p in engine.Managed.Reverse()) await DisconnectProfile(p);
     }
 
     async Task Exit()

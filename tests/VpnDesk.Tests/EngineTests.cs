@@ -62,8 +62,13 @@ public class EngineTests
         Task<bool> Connect(Profile p, string routes, string domain = "", string servers = "") =>
             engine.Connect(p, Options.Parse(Routing.Split, routes, domain, servers), [], StandIns.NoPrompt, StandIns.Alice, () => true);
 
-        Assert.True(await Connect(profiles[0], "10.10.0.0/16", "a.example", "10.10.0.53"));
-        Assert.True(await Connect(profiles[1], "10.20.0.0/16 via 10.201.2.1", "b.example", "10.20.0.53"));
+        async Task ConnectBoth()
+        {
+            Assert.True(await Connect(profiles[0], "10.10.0.0/16", "a.example", "10.10.0.53"));
+            Assert.True(await Connect(profiles[1], "10.20.0.0/16 via 10.201.2.1", "b.example", "10.20.0.53"));
+        }
+
+        await ConnectBoth();
         var live = await WindowsVpn.ReadLiveRoutes();
         Assert.Contains(live, route => route.Prefix == NetPrefix.Parse("10.20.0.0/16") && route.NextHop == "10.201.2.1");
         Assert.Equal(2, File.ReadAllText(Path.Combine(StandIns.State, "nrpt.json")).Split(["VpnDesk-managed:"], StringSplitOptions.None).Length - 1);
@@ -76,6 +81,8 @@ public class EngineTests
         Assert.DoesNotContain("VpnDesk-managed:", File.ReadAllText(Path.Combine(StandIns.State, "nrpt.json")));
         Assert.All(profiles.Take(2), p => Assert.False(Ras.ClassRouteDisabled(p)));
         Assert.Empty((await WindowsVpn.ReadRouting(profiles[0])).Routes);
+        // The gateway route went with its interface, so the same interfaces take it again.
+        await ConnectBoth();
     }
 
     [Fact]

@@ -5,7 +5,7 @@ namespace VpnDesk.Tests;
 public class StartTests
 {
     [Fact]
-    public async Task ImportedWireGuardProfileConnectsFromTheWindowAndThePollShowsItsRate()
+    public async Task ImportedWireGuardProfileConnectsFromTheWindowThePollShowsItsRateAndDisconnectAllLogsIt()
     {
         StandIns.Reset();
         var source = StandIns.WriteFile("home.conf", "[Interface]\nAddress = 10.9.0.2/32\n[Peer]\nPublicKey = peer=\nAllowedIPs = 0.0.0.0/0\n");
@@ -13,6 +13,7 @@ public class StartTests
         var preferences = new Preferences();
         preferences.Imported.Add(home);
         preferences.Profiles[home.Id] = Options.Parse(Routing.Split, "10.9.0.0/24", "", "");
+        preferences.Settings = new AppSettings(LogEnabled: true, LogFile: Path.Combine(StandIns.State, "VpnDesk.log"));
         LocalFiles.Write(LocalFiles.Prefs, preferences);
         // Without a message loop here, continuations must not be posted to the window's thread.
         WindowsFormsSynchronizationContext.AutoInstall = false;
@@ -29,7 +30,8 @@ public class StartTests
         Assert.Equal("home", connection.Name);
         Assert.True(connection.ReadRate() is { Receive: > 0 });
 
-        await new VpnEngine().Recover();
+        await window.DisconnectAll();
         Assert.False(File.Exists(Path.Combine(StandIns.State, "wireguard", home.TunnelName + ".conf")));
+        Assert.EndsWith("[home] Отключено", File.ReadAllLines(preferences.Settings.LogFile).Last());
     }
 }

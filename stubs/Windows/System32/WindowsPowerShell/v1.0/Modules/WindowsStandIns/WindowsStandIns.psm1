@@ -3,10 +3,13 @@
 # the folder named by VPNDESK_STUB_STATE, shared with the other stand-ins:
 #   vpn.json       the Windows VPN profiles (Name, ServerAddress, TunnelType, AllUserConnection,
 #                  SplitTunneling, Routes of DestinationPrefix and RouteMetric)
-#   netroutes.json routes added with New-NetRoute;  nrpt.json  the NRPT rules
+#   netroutes.json routes added with New-NetRoute, each with the connection that owns its
+#                  interface, if any;  nrpt.json  the NRPT rules
 #   ras/, wireguard/, openvpn/  connected RAS entries, WireGuard tunnels and OpenVPN processes
 # The live route table is a physical interface (index 1, default route through 192.0.2.1) plus
-# the added routes plus the routes of every connection, each on an interface of its own.
+# the added routes plus the routes of every connection, each on an interface of its own. As on
+# Windows, a route added on a connection's interface goes with that connection, and does not come
+# back when a later connection gets the same interface index.
 
 $State = $env:VPNDESK_STUB_STATE
 
@@ -31,32 +34,42 @@ function Get-Profile($name, $allUsers) {
     $found[0]
 }
 
-# Every connected tunnel: its interface index, alias, address and routes.
+# Every connected tunnel: its interface index, alias, address, routes and an Id that no later
+# connection has (its state file and the time that file was written).
 function Get-Tunnel {
     foreach ($file in Get-ChildItem (Join-Path $State ras) -File -ErrorAction SilentlyContinue) {
         $entry, $allUsers, $address, $start, $index = (Get-Content $file -TotalCount 1) -split "`t"
         $vpn = @(Read-State vpn.json | Where-Object { $_.Name -eq $entry -and [int][bool]$_.AllUserConnection -eq [int]$allUsers })[0]
         $routes = if ($vpn -and $vpn.SplitTunneling) { @($vpn.Routes | ForEach-Object { @{ Prefix = $_.DestinationPrefix; Metric = $_.RouteMetric } }) } else { @(@{ Prefix = '0.0.0.0/0'; Metric = 1 }) }
-        @{ Index = $index; Alias = $entry; Address = $address; Routes = $routes }
+        @{ Index = $index; Alias = $entry; Address = $address; Routes = $routes; Id = Get-TunnelId $file }
     }
     foreach ($file in Get-ChildItem (Join-Path $State wireguard) -Filter *.conf -ErrorAction SilentlyContinue) {
         $text = Get-Content -Raw $file
         $address = if ($text -match '(?m)^\s*Address\s*=\s*([0-9.]+)') { $Matches[1] } else { '10.202.0.2' }
         $prefixes = [regex]::Matches($text, '(?m)^\s*AllowedIPs\s*=(.*)$') | ForEach-Object { $_.Groups[1].Value -split ',' } | ForEach-Object { $_.Trim() } | Where-Object { $_ }
         @{ Index = Get-Content ($file.FullName -replace '\.conf$', '.index'); Alias = $file.BaseName; Address = $address
-            Routes = @($prefixes | ForEach-Object { @{ Prefix = $_; Metric = 5 } }) }
+            Routes = @($prefixes | ForEach-Object { @{ Prefix = $_; Metric = 5 } }); Id = Get-TunnelId $file }
     }
     foreach ($file in Get-ChildItem (Join-Path $State openvpn) -File -ErrorAction SilentlyContinue) {
         $index, $address, $prefixes = Get-Content $file
-        @{ Index = $index; Alias = 'OpenVPN ' + $file.Name; Address = $address; Routes = @($prefixes | Where-Object { $_ } | ForEach-Object { @{ Prefix = $_; Metric = 5 } }) }
+        @{ Index = $index; Alias = 'OpenVPN ' + $file.Name; Address = $address; Routes = @($prefixes | Where-Object { $_ } | ForEach-Object { @{ Prefix = $_; Metric = 5 } }); Id = Get-TunnelId $file }
     }
 }
 
+function Get-TunnelId($file) { $file.FullName + '@' + $file.LastWriteTimeUtc.Ticks }
+
+# The added routes whose interface is the physical one or that of a connection still up.
+function Read-NetRoute($tunnels) {
+    $live = @($tunnels | ForEach-Object { $_.Id })
+    Read-State netroutes.json | Where-Object { !$_.Owner -or $live -contains $_.Owner }
+}
+
 function Get-LiveRoute {
+    $tunnels = @(Get-Tunnel)
     New-Route '0.0.0.0/0' 1 '192.0.2.1' 25 'NetMgmt'
     New-Route '192.0.2.0/24' 1 '0.0.0.0' 25 'Local'
-    Read-State netroutes.json | ForEach-Object { New-Route $_.DestinationPrefix $_.InterfaceIndex $_.NextHop $_.RouteMetric 'NetMgmt' }
-    foreach ($tunnel in Get-Tunnel) {
+    Read-NetRoute $tunnels | ForEach-Object { New-Route $_.DestinationPrefix $_.InterfaceIndex $_.NextHop $_.RouteMetric 'NetMgmt' }
+    foreach ($tunnel in $tunnels) {
         foreach ($route in $tunnel.Routes) { New-Route $route.Prefix $tunnel.Index (($route.Prefix -match ':') ? '::' : '0.0.0.0') $route.Metric 'NetMgmt' }
     }
 }
@@ -114,7 +127,9 @@ function Get-NetRoute {
 function New-NetRoute {
     [CmdletBinding(SupportsShouldProcess)] param([uint32]$InterfaceIndex, [string]$DestinationPrefix, [string]$NextHop, [uint32]$RouteMetric, [string]$PolicyStore)
     if (Get-LiveRoute | Where-Object { $_.InterfaceIndex -eq $InterfaceIndex -and $_.DestinationPrefix -eq $DestinationPrefix -and $_.NextHop -eq $NextHop }) { throw 'The object already exists.' }
-    Write-State netroutes.json (@(Read-State netroutes.json) + @([pscustomobject]@{ DestinationPrefix = $DestinationPrefix; InterfaceIndex = $InterfaceIndex; NextHop = $NextHop; RouteMetric = $RouteMetric }))
+    $tunnels = @(Get-Tunnel)
+    $owner = @($tunnels | Where-Object { $_.Index -eq $InterfaceIndex } | ForEach-Object { $_.Id })[0]
+    Write-State netroutes.json (@(Read-NetRoute $tunnels) + @([pscustomobject]@{ DestinationPrefix = $DestinationPrefix; InterfaceIndex = $InterfaceIndex; NextHop = $NextHop; RouteMetric = $RouteMetric; Owner = $owner }))
     New-Route $DestinationPrefix $InterfaceIndex $NextHop $RouteMetric 'NetMgmt'
 }
 
