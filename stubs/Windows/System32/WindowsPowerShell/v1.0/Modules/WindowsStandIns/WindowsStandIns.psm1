@@ -64,8 +64,7 @@ function Read-NetRoute($tunnels) {
     Read-State netroutes.json | Where-Object { !$_.Owner -or $live -contains $_.Owner }
 }
 
-function Get-LiveRoute {
-    $tunnels = @(Get-Tunnel)
+function Get-LiveRoute($tunnels = @(Get-Tunnel)) {
     New-Route '0.0.0.0/0' 1 '192.0.2.1' 25 'NetMgmt'
     New-Route '192.0.2.0/24' 1 '0.0.0.0' 25 'Local'
     Read-NetRoute $tunnels | ForEach-Object { New-Route $_.DestinationPrefix $_.InterfaceIndex $_.NextHop $_.RouteMetric 'NetMgmt' }
@@ -126,8 +125,8 @@ function Get-NetRoute {
 
 function New-NetRoute {
     [CmdletBinding(SupportsShouldProcess)] param([uint32]$InterfaceIndex, [string]$DestinationPrefix, [string]$NextHop, [uint32]$RouteMetric, [string]$PolicyStore)
-    if (Get-LiveRoute | Where-Object { $_.InterfaceIndex -eq $InterfaceIndex -and $_.DestinationPrefix -eq $DestinationPrefix -and $_.NextHop -eq $NextHop }) { throw 'The object already exists.' }
     $tunnels = @(Get-Tunnel)
+    if (Get-LiveRoute $tunnels | Where-Object { $_.InterfaceIndex -eq $InterfaceIndex -and $_.DestinationPrefix -eq $DestinationPrefix -and $_.NextHop -eq $NextHop }) { throw 'The object already exists.' }
     $owner = @($tunnels | Where-Object { $_.Index -eq $InterfaceIndex } | ForEach-Object { $_.Id })[0]
     Write-State netroutes.json (@(Read-NetRoute $tunnels) + @([pscustomobject]@{ DestinationPrefix = $DestinationPrefix; InterfaceIndex = $InterfaceIndex; NextHop = $NextHop; RouteMetric = $RouteMetric; Owner = $owner }))
     New-Route $DestinationPrefix $InterfaceIndex $NextHop $RouteMetric 'NetMgmt'
