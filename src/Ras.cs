@@ -70,7 +70,7 @@ internal static class Ras
     public static async Task<bool> Dial(Profile p, Func<string, string, Task<Login?>> windowsPrompt)
     {
         var phonebook = WindowsVpn.Phonebook(p);
-        var saved = new RasCredentials { Size = Marshal.SizeOf<RasCredentials>(), UserName = "", Password = "", Domain = "" };
+        var saved = new RasCredentials { Size = Marshal.SizeOf<RasCredentials>(), Mask = UserNameMask | PasswordMask, UserName = "", Password = "", Domain = "" };
         if (RasGetCredentialsW(phonebook, p.Name, ref saved) != 0) saved.Mask = 0;
         if ((saved.Mask & PasswordMask) != 0 && saved.UserName.Length > 0)
         {

@@ -444,7 +444,7 @@ internal sealed class VpnEngine
             // The class-route flag is restored only when one was saved.
             var after = await WindowsVpn.ReadRouting(p);
             await WindowsVpn.SetRouting(p, after, saved.Split, saved.Routes);
-            if (saved.ClassRouteDisabled is { } nounEnabled) Ras.ClassRouteDisabled(p, nounEnabled);
+            if (saved.ClassRouteDisabled is { } disabled) Ras.ClassRouteDisabled(p, disabled);
         }
         // File.Delete does not throw when the file is already gone, for example after a retried
         // disconnect.
@@ -546,7 +546,7 @@ internal sealed class VpnEngine
         var p = connection.Profile;
         // A sample is added only when the command succeeds and the parser returns a rate.
         // Otherwise the meter keeps its previous samples.
-        var result = await Commands.Run(Commands.WireGuardPath, ["/dumplog", p.TunnelName, "1"]);
+        var result = await Commands.Run(Commands.WgPath, ["show", p.TunnelName, "transfer"]);
         var rate = WireGuardTrafficParser.Parse(result.Output);
         if (result.Code == 0 && rate is not null) connection.WireGuardTraffic.Observe(rate.Value.Received, rate.Value.Sent);
     }

@@ -213,14 +213,16 @@ DWORD RasGetCredentialsW(const wchar *phonebook, const wchar *entry, RASCREDENTI
     if (!credentials || credentials->dwSize != sizeof *credentials) return INVALID_SIZE;
     narrow(phonebook, book, sizeof book);
     narrow(entry, name, sizeof name);
+    /* On input the mask names the members asked for; on output, those that were filled. */
+    DWORD wanted = credentials->dwMask & 3;
     credentials->dwMask = 0;
     FILE *file = fopen(state("credentials", path), "r");
     while (file && fgets(line, sizeof line, file))
         if (fields(line, f, 4) == 4 && strcmp(f[0], book) == 0 && strcasecmp(f[1], name) == 0) {
-            widen(f[2], credentials->szUserName, 257);
-            widen(f[3], credentials->szPassword, 257);
+            if (wanted & 1) widen(f[2], credentials->szUserName, 257);
+            if (wanted & 2) widen(f[3], credentials->szPassword, 257);
             credentials->szDomain[0] = 0;
-            credentials->dwMask = 3;
+            credentials->dwMask = wanted;
         }
     if (file) fclose(file);
     return 0;

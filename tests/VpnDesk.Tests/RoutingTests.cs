@@ -43,7 +43,7 @@ public class RoutingTests
         Assert.Contains(local, route => route.Prefix == NetPrefix.Parse("127.0.0.1"));
         using var cancelled = new CancellationTokenSource();
         cancelled.Cancel();
-        await Assert.ThrowsAsync<InvalidOperationException>(() => new RouteRule("localhost", null, null).Resolve(cancelled.Token));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new RouteRule("vpndesk.invalid", null, null).Resolve(cancelled.Token));
     }
 
     [Fact]
