@@ -4,7 +4,6 @@
  * entries to that file.
  */
 using System.Globalization;
-using System.IO;
 
 namespace VpnDesk;
 

@@ -6,18 +6,6 @@
  * name that is unique on both sides, re-parses its options as manual input, and counts the entries
  * it matched and skipped.
  */
-using System.Buffers.Binary;
-using System.Drawing.Drawing2D;
-using System.Net;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Microsoft.Win32;
-using L = System.Windows.Forms;
-
 namespace VpnDesk;
 
 /// <summary>Параметры одного профиля в файле переноса.</summary>

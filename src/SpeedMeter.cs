@@ -6,8 +6,6 @@
  */
 using System.Diagnostics;
 using System.Globalization;
-using Microsoft.Win32.SafeHandles;
-using L = System.Windows.Forms;
 
 namespace VpnDesk;
 

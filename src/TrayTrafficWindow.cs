@@ -6,7 +6,6 @@
  * must run whenever that length changes. Each paint calls every visible ReadRate, so displayed
  * speeds are read fresh on every redraw.
  */
-using System.Drawing;
 using L = System.Windows.Forms;
 
 namespace VpnDesk;

@@ -6,12 +6,7 @@
  * its length, and Contains and Overlaps rely on that.
  */
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.Win32;
 
 namespace VpnDesk;
 

@@ -8,7 +8,6 @@
  * Recover reloads journals left on disk and disconnects them so that saved routing is put back.
  */
 using System.Text.RegularExpressions;
-using Microsoft.Win32;
 
 namespace VpnDesk;
 

@@ -10,7 +10,6 @@
  */
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 
 namespace VpnDesk;
 
