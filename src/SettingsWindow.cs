@@ -76,13 +76,13 @@ sealed class SettingsWindow : Form
                 MessageBox.Show(this, error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         };
-        var exportImport = new Button { Text = "Экспорт настроек…", AutoSize = true };
+        var exportSettingsButton = new Button { Text = "Экспорт настроек…", AutoSize = true };
         var importSettingsButton = new Button { Text = "Импорт настроек…", AutoSize = true };
         var transferButtons = new FlowLayoutPanel {
             Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false
         };
-        transferButtons.Controls.AddRange([exportImport, importSettingsButton]);
-        exportImport.Click += (_, _) => RunTransfer(() => exportSettings(this));
+        transferButtons.Controls.AddRange([exportSettingsButton, importSettingsButton]);
+        exportSettingsButton.Click += (_, _) => RunTransfer(() => exportSettings(this));
         importSettingsButton.Click += (_, _) => RunTransfer(() => { if (importSettings(this)) DialogResult = DialogResult.Cancel; });
         var layout = new TableLayoutPanel {
             Dock = DockStyle.Fill, ColumnCount = 1, Padding = new(16, 12, 16, 10)

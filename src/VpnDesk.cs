@@ -198,7 +198,7 @@ record Options(
         {
             // A rule's own gateway wins over the profile gateway. IPv6 prefixes always end up with
             // none.
-            var gateway = (route.Gateway ?? Gateway) is { } g && route.Prefix.V6 ? null : route.Gateway ?? Gateway;
+            var gateway = route.Prefix.V6 ? null : route.Gateway ?? Gateway;
             var normalized = route with { Gateway = gateway };
             // Repeated prefixes merge when their gateways agree and fail when they differ.
             if (unique.TryGetValue(route.Prefix, out var old) && old.Gateway != gateway)

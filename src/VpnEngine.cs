@@ -220,8 +220,8 @@ internal sealed class VpnEngine
                 {
                     var routes = nativeBefore.Routes;
                     // In split mode the saved routes are replaced by the requested prefixes that
-                    // have no explicit gateway, each built with the value 1. Prefixes with a
-                    // gateway are applied only after the dial succeeds.
+                    // have no explicit gateway, each with metric 1. Prefixes with a gateway are
+                    // applied only after the dial succeeds.
                     if (options.Mode == Routing.Split) routes = [.. requestedRoutes.Where(rule => rule.Gateway is null).Select(rule => new NativeRoute(rule.Prefix.ToString(), 1))];
                     await WindowsVpn.SetRouting(p, nativeBefore, options.Mode == Routing.Split, routes);
                     if (options.Mode == Routing.Split) Ras.ClassRouteDisabled(p, true);
@@ -543,11 +543,11 @@ internal sealed class VpnEngine
     private static async Task ProbeWireGuardTraffic(ActiveConnection connection)
     {
         var p = connection.Profile;
-        // A sample is added only when the command succeeds and the parser returns a rate.
+        // A sample is added only when the command succeeds and the parser finds the counters.
         // Otherwise the meter keeps its previous samples.
         var result = await Commands.Run(Commands.WgPath, ["show", p.TunnelName, "transfer"]);
-        var rate = WireGuardTrafficParser.Parse(result.Output);
-        if (result.Code == 0 && rate is not null) connection.WireGuardTraffic.Observe(rate.Value.Received, rate.Value.Sent);
+        var totals = WireGuardTrafficParser.Parse(result.Output);
+        if (result.Code == 0 && totals is not null) connection.WireGuardTraffic.Observe(totals.Value.Received, totals.Value.Sent);
     }
 
     /// <summary>
