@@ -119,7 +119,7 @@ sealed class MainWindow : Form
     void RefreshList()
     {
         var profiles = All;
-        if (list.Items.Count != profiles.Length || profiles.Where((p, index) => list.Items[index].Tag != p).Any())
+        if (list.Items.Count != profiles.Length || profiles.Where((p, index) => !ReferenceEquals(list.Items[index].Tag, p)).Any())
         {
             var selected = Selected?.Id;
             rebuilding = true;
