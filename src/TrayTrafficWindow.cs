@@ -6,17 +6,15 @@
  * must run whenever that length changes. Each paint calls every visible ReadRate, so displayed
  * speeds are read fresh on every redraw.
  */
-using L = System.Windows.Forms;
-
 namespace VpnDesk;
 
 /// <summary>Панель трафика у значка в области уведомлений. Текст рисуется
 /// через TextRenderer, скорость перечитывается при каждой отрисовке.</summary>
-sealed class TrayTrafficWindow : L.Form
+sealed class TrayTrafficWindow : Form
 {
-    const L.TextFormatFlags CellFlags =
-        L.TextFormatFlags.NoPrefix | L.TextFormatFlags.SingleLine | L.TextFormatFlags.VerticalCenter |
-        L.TextFormatFlags.EndEllipsis | L.TextFormatFlags.NoPadding;
+    const TextFormatFlags CellFlags =
+        TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter |
+        TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding;
 
     const int WS_EX_TOOLWINDOW = 0x00000080;
     const int WS_EX_NOACTIVATE = 0x08000000;
@@ -38,9 +36,9 @@ sealed class TrayTrafficWindow : L.Form
 
     public TrayTrafficWindow()
     {
-        AutoScaleMode = L.AutoScaleMode.None;
-        FormBorderStyle = L.FormBorderStyle.None;
-        StartPosition = L.FormStartPosition.Manual;
+        AutoScaleMode = AutoScaleMode.None;
+        FormBorderStyle = FormBorderStyle.None;
+        StartPosition = FormStartPosition.Manual;
         ShowInTaskbar = false;
         TopMost = true;
         DoubleBuffered = true;
@@ -51,7 +49,7 @@ sealed class TrayTrafficWindow : L.Form
 
     protected override bool ShowWithoutActivation => true;
 
-    protected override L.CreateParams CreateParams
+    protected override CreateParams CreateParams
     {
         get
         {
@@ -96,7 +94,7 @@ sealed class TrayTrafficWindow : L.Form
 
     void Position()
     {
-        var area = L.Screen.FromPoint(anchor).WorkingArea;
+        var area = Screen.FromPoint(anchor).WorkingArea;
         var width = Math.Min(ScalePixels(416), area.Width);
         var inset = ScalePixels(12);
         var line = ScalePixels(24);
@@ -118,7 +116,7 @@ sealed class TrayTrafficWindow : L.Form
         Bounds = new Rectangle(left, Math.Clamp(top, area.Top, area.Bottom - height), width, height);
     }
 
-    protected override void OnPaint(L.PaintEventArgs e)
+    protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
         var graphics = e.Graphics;
@@ -126,7 +124,7 @@ sealed class TrayTrafficWindow : L.Form
         var inset = ScalePixels(12);
         var line = ScalePixels(24);
         void Draw(string text, Font font, int left, int top, int cellWidth, Color color) =>
-            L.TextRenderer.DrawText(graphics, text, font, new Rectangle(left, top, cellWidth, line), color,
+            TextRenderer.DrawText(graphics, text, font, new Rectangle(left, top, cellWidth, line), color,
                 CellFlags);
         var width = ClientSize.Width - 2 * inset;
         // Each rate column takes at most a third of the inner width, and the name column gets the
@@ -134,8 +132,8 @@ sealed class TrayTrafficWindow : L.Form
         var rateWidth = Math.Min(ScalePixels(106), width / 3);
         var nameWidth = width - 2 * rateWidth;
         // High-contrast mode drops the fixed colours and uses the system text colour.
-        var receiveColor = L.SystemInformation.HighContrast ? ForeColor : ReceiveColor;
-        var sendColor = L.SystemInformation.HighContrast ? ForeColor : SendColor;
+        var receiveColor = SystemInformation.HighContrast ? ForeColor : ReceiveColor;
+        var sendColor = SystemInformation.HighContrast ? ForeColor : SendColor;
         var first = inset;
         var second = inset + nameWidth;
         var third = inset + nameWidth + rateWidth;
