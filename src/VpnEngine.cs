@@ -612,7 +612,7 @@ internal sealed class VpnEngine
         catch (ArgumentException) { return; }
         using (process)
         {
-            if (process.HasExited || !process.StartTime.ToUniversalTime().Ticks.Equals(active.ProcessStarted))
+            if (process.HasExited || process.StartTime.ToUniversalTime().Ticks != active.ProcessStarted)
                 return;
             if (!string.Equals(process.MainModule?.FileName, Commands.OpenVpnPath, StringComparison.OrdinalIgnoreCase))
                 return;
